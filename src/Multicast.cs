@@ -124,9 +124,9 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
         internal void Stop()
         {
             Logger.Trace("Stop");
-            if (!IsRunning) return;
             IsRunning = false;
-            Thread.Sleep(120);
+            if (_workerThread != null)
+                _workerThread.Join();
             _workerThread = null;
         }
 
@@ -234,6 +234,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
         {
             Logger.Trace("SendMultiCast");
             _responseBroadcast = false;
+            _messageReceived = false;
             try
             {
                 var mcastEndpoint = new IPEndPoint(ipAddress, 0);
