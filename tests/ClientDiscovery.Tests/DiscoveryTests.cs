@@ -9,6 +9,11 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
+    using Evvovik.Framework.Plugin.ClientDiscovery.Stubs;
     using Xunit.Abstractions;
     using Xunit.Sdk;
 
@@ -48,6 +53,13 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             return new ClientDiscoveryPlugin { ClientIpAddress = "127.0.0.1", MulticastAddress = multicastAddress, MulticastPort = multicastPort };
         }
 
+        private static DiscoveryServer Serve(string serverName, int serverPort, string multicastAddress = "239.0.0.222", int multicastPort = 2222)
+        {
+            var server = new DiscoveryServer(serverName, serverPort, "127.0.0.1", multicastAddress, multicastPort);
+            new Thread(server.Run) { IsBackground = true }.Start();
+            return server;
+        }
+
         [Fact]
         public void NoServerAnswering_ReturnsNoServers()
         {
@@ -57,6 +69,97 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             plugin.Stop();
             Assert.False(plugin.FoundServer);
             Assert.Empty(_raised);
+        }
+
+        [Fact]
+        public void BadAnswers_AreRefused()
+        {
+            var good = "EVVOVIK_ACK;127.0.0.1;8080;Bad;";
+            var answers = new[]
+            {
+                "EVVOVIK_NAK;127.0.0.1;8080;Bad;" + DiscoveryServer.Checksum("EVVOVIK_NAK;127.0.0.1;8080;Bad;"),
+                good + (DiscoveryServer.Checksum(good) == "00" ? "01" : "00"),
+                good + DiscoveryServer.Checksum(good) + ";extra",
+            };
+            foreach (var answer in answers)
+            {
+                var plugin = NewPlugin();
+                using (var group = new UdpClient(new IPEndPoint(IPAddress.Any, 2222)))
+                {
+                    group.JoinMulticastGroup(IPAddress.Parse("239.0.0.222"), IPAddress.Loopback);
+                    group.Client.ReceiveTimeout = 3000;
+                    plugin.Start();
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    var request = Encoding.UTF8.GetString(group.Receive(ref from)).Split(';');
+                    var answerBytes = Encoding.UTF8.GetBytes(answer);
+                    group.Send(answerBytes, answerBytes.Length, new IPEndPoint(IPAddress.Parse(request[1]), int.Parse(request[2])));
+                    plugin.Stop();
+                }
+
+                Assert.False(plugin.FoundServer, answer);
+                Assert.Empty(_raised);
+            }
+        }
+
+        [Fact]
+        public void Discovery_FindsTheServer()
+        {
+            var plugin = NewPlugin();
+            using (Serve("Stand-in", 8080))
+            {
+                plugin.Start();
+                Assert.Equal(new[] { "127.0.0.1" }, plugin.ServerIpAddresses());
+                Assert.True(SpinWait.SpinUntil(() => plugin.FoundServer, 3000));
+                plugin.Stop();
+            }
+
+            var expected = new object[] { "127.0.0.1", 8080, "Stand-in", "127.0.0.1" };
+            Assert.Equal(expected, new object[] { plugin.ServerIpAddress, plugin.Port, plugin.ApplicationName, plugin.ClientIpAddress });
+            var e = Assert.Single(_raised);
+            Assert.Equal(expected, new object[] { e.ServerIpAddress, e.ServerPort, e.ServerName, e.ClientIpAddress });
+        }
+
+        [Fact]
+        public void Settings_ChooseGroupAndPort()
+        {
+            var plugin = NewPlugin("239.0.0.223", 2223);
+            using (Serve("Other group", 8081, "239.0.0.223", 2223))
+            {
+                plugin.Start();
+                Assert.True(SpinWait.SpinUntil(() => plugin.FoundServer, 3000));
+                plugin.Stop();
+            }
+
+            Assert.Equal("Other group", plugin.ApplicationName);
+            Assert.Equal(8081, plugin.Port);
+        }
+
+        [Fact]
+        public void StartAfterStop_RunsNewRound()
+        {
+            var stopped = NewPlugin();
+            var plugin = NewPlugin();
+            using (var server = Serve("First", 8080))
+            {
+                // Stop within the round: the worker still holds port 11011.
+                stopped.Start();
+                Assert.True(SpinWait.SpinUntil(() => stopped.FoundServer, 3000));
+                stopped.Stop();
+
+                // Stop after the round has ended by itself.
+                plugin.Start();
+                Assert.True(SpinWait.SpinUntil(() => plugin.FoundServer, 3000));
+                Thread.Sleep(1000);
+                plugin.Stop();
+
+                server.ServerName = "Second";
+                plugin.Start();
+                Assert.True(SpinWait.SpinUntil(() => plugin.ApplicationName == "Second", 3000));
+                plugin.Stop();
+            }
+
+            Assert.Equal(new[] { "First", "First", "Second" }, _raised.Select(e => e.ServerName));
+            Assert.Equal("First", stopped.ApplicationName);
         }
     }
 }
