@@ -54,7 +54,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
         {
             for (int j = 0; j < 20; j++)
             {
-                if ((Multicast.ServerIpAddresses != null) && (Multicast.ServerIpAddresses.Count > 0))
+                if (FoundServer && (Multicast.ServerIpAddresses != null) && (Multicast.ServerIpAddresses.Count > 0))
                 {
                     return Multicast.ServerIpAddresses;
                 }

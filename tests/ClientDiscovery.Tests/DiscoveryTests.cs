@@ -46,6 +46,9 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
         private void OnMulticastHandler(object sender, MulticastEventArgs e)
         {
             _raised.Enqueue(e);
+
+            // A subscriber that takes its time: the plug-in's own handler runs after it.
+            Thread.Sleep(100);
         }
 
         private static ClientDiscoveryPlugin NewPlugin(string multicastAddress = "239.0.0.222", int multicastPort = 2222)
@@ -109,7 +112,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             {
                 plugin.Start();
                 Assert.Equal(new[] { "127.0.0.1" }, plugin.ServerIpAddresses());
-                Assert.True(SpinWait.SpinUntil(() => plugin.FoundServer, 3000));
+                Assert.True(plugin.FoundServer);
                 plugin.Stop();
             }
 
