@@ -15,6 +15,8 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Stubs
 
         private readonly string _localAddress;
 
+        private volatile bool _stopped;
+
         public string ServerName { get; set; }
 
         public int ServerPort { get; set; }
@@ -56,6 +58,10 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Stubs
                     return;
                 }
 
+                // Closing the socket can wake the receive with an empty datagram.
+                if (_stopped)
+                    return;
+
                 var parts = request.Split(';');
                 if (parts.Length != 4 || parts[0] != "EVVOVIK_DISOVERY" || Checksum(request.Substring(0, request.LastIndexOf(';') + 1)) != parts[3])
                 {
@@ -80,6 +86,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Stubs
 
         public void Dispose()
         {
+            _stopped = true;
             _udpClient.Close();
         }
     }

@@ -7,34 +7,21 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Text;
     using System.Threading;
     using Evvovik.Framework.Plugin.ClientDiscovery.Stubs;
-    using Xunit.Abstractions;
-    using Xunit.Sdk;
 
-    /// <summary>
-    /// Runs the tests in the order they are written: Multicast keeps the servers it found for the life of the process.
-    /// </summary>
-    public class WrittenOrder : ITestCaseOrderer
-    {
-        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
-        {
-            return testCases.OrderBy(t => t.TestMethod.Method.ToRuntimeMethod().MetadataToken);
-        }
-    }
-
-    [TestCaseOrderer("Evvovik.Framework.Plugin.ClientDiscovery.Tests.WrittenOrder", "ClientDiscovery.Tests")]
     public class DiscoveryTests : IDisposable
     {
         private readonly ConcurrentQueue<MulticastEventArgs> _raised = new ConcurrentQueue<MulticastEventArgs>();
 
         public DiscoveryTests()
         {
+            // The test host holds one pool thread and each test blocks another; the plug-in's receive callback needs a third.
+            ThreadPool.SetMinThreads(Environment.ProcessorCount + 2, Environment.ProcessorCount + 2);
             Multicast.MulticastHandler += OnMulticastHandler;
         }
 
