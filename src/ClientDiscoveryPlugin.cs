@@ -20,6 +20,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
             Multicast.ClientIpAddress = ClientIpAddress;
             Multicast.MulticastHandler += OnMulticastHandler;
             Multicast.Instance().Start();
+            IsStarted = true;
             WebApiHelper.Logger.Trace("Start MEF ClientDiscoveryPlugin: AppDomain: {0}", AppDomain.CurrentDomain.FriendlyName);
         }
 

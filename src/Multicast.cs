@@ -140,6 +140,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
 
             if (_workerThread == null)
             {
+                IsRunning = true;
                 _workerThread = new Thread(WaitingForServer)
                 {
                     IsBackground = true
@@ -218,7 +219,6 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
             {
                 IsRunning = false;
                 Logger.Fatal(ex);
-                throw;
             }
         }
 
@@ -320,6 +320,8 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
                 {
                     _messageReceived = true;
                 }
+
+                client.BeginReceive(ReceiveCallback, ar.AsyncState);
             }
             catch (Exception ex)
             {

@@ -59,6 +59,14 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             plugin.Stop();
             Assert.False(plugin.FoundServer);
             Assert.Empty(_raised);
+
+            // The receive port is held by another socket: discovery fails, the host process goes on.
+            using (new UdpClient(new IPEndPoint(IPAddress.Any, 11011)))
+            {
+                plugin.Start();
+                Assert.Null(plugin.ServerIpAddresses());
+                plugin.Stop();
+            }
         }
 
         [Fact]
@@ -107,6 +115,26 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             Assert.Equal(expected, new object[] { plugin.ServerIpAddress, plugin.Port, plugin.ApplicationName, plugin.ClientIpAddress });
             var e = Assert.Single(_raised);
             Assert.Equal(expected, new object[] { e.ServerIpAddress, e.ServerPort, e.ServerName, e.ClientIpAddress });
+
+            // Two servers answer the same request: both are listed.
+            using (var group = new UdpClient(new IPEndPoint(IPAddress.Any, 2222)))
+            {
+                group.JoinMulticastGroup(IPAddress.Parse("239.0.0.222"), IPAddress.Loopback);
+                group.Client.ReceiveTimeout = 3000;
+                plugin.Start();
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                var request = Encoding.UTF8.GetString(group.Receive(ref from)).Split(';');
+                foreach (var answer in new[] { "EVVOVIK_ACK;127.0.0.1;8080;One;", "EVVOVIK_ACK;127.0.0.2;8082;Two;" })
+                {
+                    var answerBytes = Encoding.UTF8.GetBytes(answer + DiscoveryServer.Checksum(answer));
+                    group.Send(answerBytes, answerBytes.Length, new IPEndPoint(IPAddress.Parse(request[1]), int.Parse(request[2])));
+                }
+
+                SpinWait.SpinUntil(() => plugin.ServerIpAddresses().Count == 2, 3000);
+                plugin.Stop();
+            }
+
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, plugin.ServerIpAddresses());
         }
 
         [Fact]
