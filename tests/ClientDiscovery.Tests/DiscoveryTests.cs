@@ -50,6 +50,26 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             return server;
         }
 
+        /// <summary>
+        /// Plays the server: starts the plug-in, takes its request on the default group and sends it these answers.
+        /// </summary>
+        private static void AnswerRequest(ClientDiscoveryPlugin plugin, params string[] answers)
+        {
+            using (var group = new UdpClient(new IPEndPoint(IPAddress.Any, 2222)))
+            {
+                group.JoinMulticastGroup(IPAddress.Parse("239.0.0.222"), IPAddress.Loopback);
+                group.Client.ReceiveTimeout = 3000;
+                plugin.Start();
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                var request = Encoding.UTF8.GetString(group.Receive(ref from)).Split(';');
+                foreach (var answer in answers)
+                {
+                    var answerBytes = Encoding.UTF8.GetBytes(answer);
+                    group.Send(answerBytes, answerBytes.Length, new IPEndPoint(IPAddress.Parse(request[1]), int.Parse(request[2])));
+                }
+            }
+        }
+
         [Fact]
         public void NoServerAnswering_ReturnsNoServers()
         {
@@ -82,17 +102,8 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             foreach (var answer in answers)
             {
                 var plugin = NewPlugin();
-                using (var group = new UdpClient(new IPEndPoint(IPAddress.Any, 2222)))
-                {
-                    group.JoinMulticastGroup(IPAddress.Parse("239.0.0.222"), IPAddress.Loopback);
-                    group.Client.ReceiveTimeout = 3000;
-                    plugin.Start();
-                    var from = new IPEndPoint(IPAddress.Any, 0);
-                    var request = Encoding.UTF8.GetString(group.Receive(ref from)).Split(';');
-                    var answerBytes = Encoding.UTF8.GetBytes(answer);
-                    group.Send(answerBytes, answerBytes.Length, new IPEndPoint(IPAddress.Parse(request[1]), int.Parse(request[2])));
-                    plugin.Stop();
-                }
+                AnswerRequest(plugin, answer);
+                plugin.Stop();
 
                 Assert.False(plugin.FoundServer, answer);
                 Assert.Empty(_raised);
@@ -117,22 +128,11 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery.Tests
             Assert.Equal(expected, new object[] { e.ServerIpAddress, e.ServerPort, e.ServerName, e.ClientIpAddress });
 
             // Two servers answer the same request: both are listed.
-            using (var group = new UdpClient(new IPEndPoint(IPAddress.Any, 2222)))
-            {
-                group.JoinMulticastGroup(IPAddress.Parse("239.0.0.222"), IPAddress.Loopback);
-                group.Client.ReceiveTimeout = 3000;
-                plugin.Start();
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                var request = Encoding.UTF8.GetString(group.Receive(ref from)).Split(';');
-                foreach (var answer in new[] { "EVVOVIK_ACK;127.0.0.1;8080;One;", "EVVOVIK_ACK;127.0.0.2;8082;Two;" })
-                {
-                    var answerBytes = Encoding.UTF8.GetBytes(answer + DiscoveryServer.Checksum(answer));
-                    group.Send(answerBytes, answerBytes.Length, new IPEndPoint(IPAddress.Parse(request[1]), int.Parse(request[2])));
-                }
-
-                SpinWait.SpinUntil(() => plugin.ServerIpAddresses().Count == 2, 3000);
-                plugin.Stop();
-            }
+            var one = "EVVOVIK_ACK;127.0.0.1;8080;One;";
+            var two = "EVVOVIK_ACK;127.0.0.2;8082;Two;";
+            AnswerRequest(plugin, one + DiscoveryServer.Checksum(one), two + DiscoveryServer.Checksum(two));
+            SpinWait.SpinUntil(() => plugin.ServerIpAddresses().Count == 2, 3000);
+            plugin.Stop();
 
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, plugin.ServerIpAddresses());
         }
