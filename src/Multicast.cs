@@ -2,7 +2,6 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
 {
     using System;
     using System.Collections.Generic;
-    using System.Globalization;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
@@ -224,10 +223,8 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
 
         private static IEnumerable<IPAddress> GetIpAddresses()
         {
-            string strHostName = Dns.GetHostName();
-            IPAddress[] addr = Dns.GetHostEntry(strHostName).AddressList;
-            var list = addr.Where(a => a.AddressFamily == AddressFamily.InterNetwork && a.ToString() != "192.168.232.1").ToList();
-            return list;
+            return Dns.GetHostEntry(Dns.GetHostName()).AddressList
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && a.ToString() != "192.168.232.1").ToList();
         }
 
         private static bool SendMultiCast(IPAddress ipAddress)
@@ -253,11 +250,10 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
                     var checksum = CalculateChecksum(requestData);
                     requestData += checksum;
 
-                    var sendBytes = System.Text.Encoding.UTF8.GetBytes(requestData.ToString(CultureInfo.InvariantCulture));
+                    var sendBytes = System.Text.Encoding.UTF8.GetBytes(requestData);
                     var ep = new IPEndPoint(multicastaddress, MulticastPort);
 
-                    int i;
-                    for (i = 0; !_responseBroadcast && i < 1; i++)
+                    for (var i = 0; !_responseBroadcast && i < 1; i++)
                     {
                         udpClient.Send(sendBytes, sendBytes.Length, ep);
                         Logger.Debug("Sent to server: " + ipAddress);
@@ -303,9 +299,9 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
             _responseBroadcast = true;
             try
             {
-                UdpClient client = ((UdpState)(ar.AsyncState)).UdpClient;
+                UdpClient client = ((UdpState)ar.AsyncState).UdpClient;
                 if (client.Client == null) return;
-                IPEndPoint point = ((UdpState)(ar.AsyncState)).IpEndPoint;
+                IPEndPoint point = ((UdpState)ar.AsyncState).IpEndPoint;
 
                 byte[] receiveBytes = client.EndReceive(ar, ref point);
                 string receiveString = System.Text.Encoding.UTF8.GetString(receiveBytes);
