@@ -234,9 +234,9 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
             _messageReceived = false;
             try
             {
-                var mcastEndpoint = new IPEndPoint(ipAddress, 0);
+                var localEndPoint = new IPEndPoint(ipAddress, 0);
 
-                using (var udpClient = new UdpClient(mcastEndpoint))
+                using (var udpClient = new UdpClient(localEndPoint))
                 {
                     var multicastaddress = IPAddress.Parse(MulticastAddress);
                     Logger.Debug("Join address: {0} - {1}", ipAddress, multicastaddress);
