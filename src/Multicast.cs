@@ -130,7 +130,7 @@ namespace Evvovik.Framework.Plugin.ClientDiscovery
         }
 
         /// <summary>
-        /// Startes the Multicast.
+        /// Starts the Multicast.
         /// </summary>
         internal void Start()
         {
